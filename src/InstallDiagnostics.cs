@@ -493,7 +493,7 @@ public static class InstallDiagnostics
                     ? "錯誤來源：" + errorSource + "；結果：" + resultCode + "。"
                     : "Error source: " + errorSource + "; result: " + resultCode + ".";
         }
-        var title = productTitle(options) + " could not finish updating.";
+        var title = ProductTitle(options) + " could not finish updating.";
         var detail = "Windows could not remove the old application files.";
         var remedy = "Check the reported path, available disk space and security software records, then run the official installer again.";
         if (NumberEquals(nativeError, 32) || NumberEquals(nativeError, 33))
@@ -520,7 +520,7 @@ public static class InstallDiagnostics
         var persistentLocation = diagnosticPath == null ? "The diagnostic could not be saved." : "Diagnostic: " + diagnosticPath;
         if (language == "2052")
         {
-            title = productTitle(options) + " 未能完成更新。";
+            title = ProductTitle(options) + " 未能完成更新。";
             detail = "Windows 无法清理旧应用文件。";
             remedy = "请检查所报路径、磁盘空间和安全软件记录，然后重新运行官方安装包。";
             if (NumberEquals(nativeError, 32) || NumberEquals(nativeError, 33))
@@ -547,7 +547,7 @@ public static class InstallDiagnostics
         }
         else if (language == "1028")
         {
-            title = productTitle(options) + " 未能完成更新。";
+            title = ProductTitle(options) + " 未能完成更新。";
             detail = "Windows 無法清理舊應用程式檔案。";
             remedy = "請檢查所報路徑、磁碟空間和安全軟體記錄，然後重新執行官方安裝程式。";
             if (NumberEquals(nativeError, 32) || NumberEquals(nativeError, 33))
@@ -700,7 +700,7 @@ public static class InstallDiagnostics
             Console.Error.WriteLine("Could not save installer notice: " + error.Message);
         }
     }
-    private static string productTitle(Dictionary<string, string> options)
+    private static string ProductTitle(Dictionary<string, string> options)
     {
         return Optional(options, "product-name", "Open-Science");
     }

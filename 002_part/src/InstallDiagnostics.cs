@@ -502,7 +502,7 @@ public static class InstallDiagnostics
                 sourceLine = "Error source: " + errorSource + "; result: " + exitCode + ".";
         }
 
-        string title = productTitle(options) + " could not finish updating.";
+        string title = ProductTitle(options) + " could not finish updating.";
         string reason = "Windows could not remove the old application files.";
         string action = "Check the reported path, available disk space and security software records, then run the official installer again.";
 
@@ -535,7 +535,7 @@ public static class InstallDiagnostics
 
         if (language == "2052")
         {
-            title = productTitle(options) + " 未能完成更新。";
+            title = ProductTitle(options) + " 未能完成更新。";
             reason = "Windows 无法清理旧应用文件。";
             action = "请检查所报路径、磁盘空间和安全软件记录，然后重新运行官方安装包。";
             if (NumberEquals(nativeErrorCode, 32) || NumberEquals(nativeErrorCode, 33))
@@ -562,7 +562,7 @@ public static class InstallDiagnostics
         }
         else if (language == "1028")
         {
-            title = productTitle(options) + " 未能完成更新。";
+            title = ProductTitle(options) + " 未能完成更新。";
             reason = "Windows 無法清理舊應用程式檔案。";
             action = "請檢查所報路徑、磁碟空間和安全軟體記錄，然後重新執行官方安裝程式。";
             if (NumberEquals(nativeErrorCode, 32) || NumberEquals(nativeErrorCode, 33))
@@ -713,7 +713,7 @@ public static class InstallDiagnostics
         }
     }
 
-    private static string productTitle(Dictionary<string, string> options)
+    private static string ProductTitle(Dictionary<string, string> options)
     {
         return Optional(options, "product-name", "Open-Science");
     }
