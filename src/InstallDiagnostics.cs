@@ -474,11 +474,11 @@ public static class InstallDiagnostics
         {
             foreach (var failure in ArrayValue(Field(report, "toolFailures")))
             {
-                var f = failure as Dictionary<string, object>;
-                if (f != null && EqualsText(Field(f, "errorSource"), errorSource) && Field(f, "toolExitCode") != null)
+                var toolFailure = failure as Dictionary<string, object>;
+                if (toolFailure != null && EqualsText(Field(toolFailure, "errorSource"), errorSource) && Field(toolFailure, "toolExitCode") != null)
                 {
-                    errorSource = Text(Field(f, "errorSource"));
-                    resultCode = Text(Field(f, "toolExitCode"));
+                    errorSource = Text(Field(toolFailure, "errorSource"));
+                    resultCode = Text(Field(toolFailure, "toolExitCode"));
                     break;
                 }
             }

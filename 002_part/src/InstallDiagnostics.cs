@@ -481,12 +481,12 @@ public static class InstallDiagnostics
         {
             foreach (object failure in ArrayValue(Field(report, "toolFailures")))
             {
-                Dictionary<string, object> fe = failure as Dictionary<string, object>;
-                if (fe != null && EqualsText(Field(fe, "errorSource"), errorSource)
-                    && Field(fe, "toolExitCode") != null)
+                Dictionary<string, object> toolFailure = failure as Dictionary<string, object>;
+                if (toolFailure != null && EqualsText(Field(toolFailure, "errorSource"), errorSource)
+                    && Field(toolFailure, "toolExitCode") != null)
                 {
-                    errorSource = Text(Field(fe, "errorSource"));
-                    exitCode = Text(Field(fe, "toolExitCode"));
+                    errorSource = Text(Field(toolFailure, "errorSource"));
+                    exitCode = Text(Field(toolFailure, "toolExitCode"));
                     break;
                 }
             }
