@@ -461,8 +461,7 @@ public static class InstallDiagnostics
             && (EqualsText(Field(report, "deletionCancellation"), "failed")
                 || EqualsText(Field(report, "attributeRestoration"), "failed")))
             || EqualsText(Field(report, "fileMoveBack"), "failed");
-        var moveBackUnknown = report == null || EqualsText(Field(report,
-            "fileMoveBack"), "unknown");
+        var moveBackUnknown = report == null || EqualsText(Field(report, "fileMoveBack"), "unknown");
         var nativeError = firstError == null ? null : Field(firstError, "nativeErrorCode");
         var errorSource = Truthy(Field(report, "errorSource"))
             ? Text(Field(report, "errorSource"))
