@@ -127,14 +127,14 @@ public static class InstallDirectory {
                 }
             } catch (Exception error) {
                 var errors = new List<Exception> { error };
-                var deletionPreserved = true;
+                var deletionCancelled = true;
                 var attributesRestored = true;
                 foreach (var entry in removals) {
                     if (!entry.Marked) continue;
                     byte disposition = 0;
                     if (!SetFileInformationByHandle(entry.Handle, 4, ref disposition, 1)) {
                         errors.Add(NativeCleanupError(Marshal.GetLastWin32Error(), "cancel-deletion", entry.Path));
-                        deletionPreserved = false;
+                        deletionCancelled = false;
                     }
                 }
                 foreach (var entry in removals) {
@@ -143,7 +143,7 @@ public static class InstallDirectory {
                     catch (Exception restore) { errors.Add(CleanupError(restore, "restore-attributes", entry.Path)); attributesRestored = false; }
                 }
                 var aggregate = new AggregateException("Program cleanup failed before commit.", errors);
-                aggregate.Data["deletionCancellation"] = deletionPreserved ? "succeeded" : "failed";
+                aggregate.Data["deletionCancellation"] = deletionCancelled ? "succeeded" : "failed";
                 aggregate.Data["attributeRestoration"] = attributesRestored ? "succeeded" : "failed";
                 throw aggregate;
             } finally {
