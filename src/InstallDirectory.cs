@@ -1,12 +1,9 @@
 using System;
 using System.Collections.Generic;
+using System.ComponentModel;
 using System.IO;
-using System.IO.Pipes;
-using System.Security.AccessControl;
-using System.Security.Principal;
 using System.Runtime.InteropServices;
 using System.Text;
-using System.Web.Script.Serialization;
 using Microsoft.Win32.SafeHandles;
 
 public static class InstallDirectory {
@@ -65,12 +62,12 @@ public static class InstallDirectory {
     }
 
     private static Exception NativeCleanupError(int code, string operation, string path) {
-        return CleanupError(new System.ComponentModel.Win32Exception(code), operation, path);
+        return CleanupError(new Win32Exception(code), operation, path);
     }
 
     private static void SetAttributes(SafeFileHandle handle, uint attributes) {
         var basic = new BasicInformation { Attributes = attributes == 0 ? (uint)128 : attributes };
-        if (!SetFileInformationByHandle(handle, 0, ref basic, (uint)Marshal.SizeOf(basic))) throw new System.ComponentModel.Win32Exception(Marshal.GetLastWin32Error());
+        if (!SetFileInformationByHandle(handle, 0, ref basic, (uint)Marshal.SizeOf(basic))) throw new Win32Exception(Marshal.GetLastWin32Error());
     }
 
     private static IEnumerable<string> ProgramLeaves(string directory) {
@@ -96,8 +93,8 @@ public static class InstallDirectory {
     }
 
     public static void RemoveStagedProgramFiles(string directory) {
-        if (!directory.StartsWith("\\\\?\\", System.StringComparison.Ordinal))
-            directory = directory.StartsWith("\\\\", System.StringComparison.Ordinal)
+        if (!directory.StartsWith("\\\\?\\", StringComparison.Ordinal))
+            directory = directory.StartsWith("\\\\", StringComparison.Ordinal)
                 ? "\\\\?\\UNC\\" + directory.Substring(2)
                 : "\\\\?\\" + directory;
         SafeFileHandle root;
@@ -156,24 +153,24 @@ public static class InstallDirectory {
     }
 
     public static string CanonicalPath(string path) {
-        var components = new System.Collections.Generic.Stack<string>();
+        var components = new Stack<string>();
         var cursor = Path.GetFullPath(path);
         while (true) {
             using (var anchor = CreateFile(cursor, 0, 7, IntPtr.Zero, 3, 0x02000000, IntPtr.Zero)) {
                 if (!anchor.IsInvalid) {
                     var buffer = new StringBuilder(32768);
                     var length = GetFinalPathNameByHandle(anchor, buffer, (uint)buffer.Capacity, 0);
-                    if (length == 0 || length >= (ulong)buffer.Capacity) throw new System.ComponentModel.Win32Exception(Marshal.GetLastWin32Error());
+                    if (length == 0 || length >= (ulong)buffer.Capacity) throw new Win32Exception(Marshal.GetLastWin32Error());
                     var resolved = buffer.ToString();
-                    if (resolved.StartsWith("\\\\?\\UNC\\", System.StringComparison.OrdinalIgnoreCase)) resolved = "\\\\" + resolved.Substring(8);
-                    else if (resolved.StartsWith("\\\\?\\", System.StringComparison.Ordinal)) resolved = resolved.Substring(4);
+                    if (resolved.StartsWith("\\\\?\\UNC\\", StringComparison.OrdinalIgnoreCase)) resolved = "\\\\" + resolved.Substring(8);
+                    else if (resolved.StartsWith("\\\\?\\", StringComparison.Ordinal)) resolved = resolved.Substring(4);
                     while (components.Count > 0) resolved = Path.Combine(resolved, components.Pop());
                     return resolved;
                 }
                 var error = Marshal.GetLastWin32Error();
-                if (error != 2 && error != 3) throw new System.ComponentModel.Win32Exception(error);
+                if (error != 2 && error != 3) throw new Win32Exception(error);
                 var parent = Path.GetDirectoryName(cursor);
-                if (string.IsNullOrEmpty(parent)) throw new System.ComponentModel.Win32Exception(error);
+                if (string.IsNullOrEmpty(parent)) throw new Win32Exception(error);
                 components.Push(Path.GetFileName(cursor));
                 cursor = parent;
             }
@@ -181,7 +178,7 @@ public static class InstallDirectory {
     }
 
     public static void Create(string path) {
-        if (!CreateDirectory(path, IntPtr.Zero)) throw new System.ComponentModel.Win32Exception(Marshal.GetLastWin32Error());
+        if (!CreateDirectory(path, IntPtr.Zero)) throw new Win32Exception(Marshal.GetLastWin32Error());
     }
 
     public static SafeFileHandle Hold(string path) {
@@ -197,7 +194,7 @@ public static class InstallDirectory {
         if (handle.IsInvalid) {
             var error = Marshal.GetLastWin32Error();
             handle.Dispose();
-            throw new System.ComponentModel.Win32Exception(error);
+            throw new Win32Exception(error);
         }
         Information information;
         if (!GetFileInformationByHandle(handle, out information) || (information.Attributes & 0x410) != 0x10) {
@@ -209,7 +206,7 @@ public static class InstallDirectory {
 
     public static string Identity(SafeFileHandle handle) {
         Information information;
-        if (!GetFileInformationByHandle(handle, out information)) throw new System.ComponentModel.Win32Exception(Marshal.GetLastWin32Error());
+        if (!GetFileInformationByHandle(handle, out information)) throw new Win32Exception(Marshal.GetLastWin32Error());
         return information.Volume.ToString("X8") + ":" + information.IndexHigh.ToString("X8") + information.IndexLow.ToString("X8");
     }
 }
