@@ -66,7 +66,7 @@ public static class InstallDirectory {
     }
 
     private static void SetAttributes(SafeFileHandle handle, uint attributes) {
-        var basic = new BasicInformation { Attributes = attributes == 0 ? (uint)128 : attributes };
+        var basic = new BasicInformation { Attributes = attributes == 0 ? 128 : attributes };
         if (!SetFileInformationByHandle(handle, 0, ref basic, (uint)Marshal.SizeOf(basic))) throw new Win32Exception(Marshal.GetLastWin32Error());
     }
 
@@ -160,7 +160,7 @@ public static class InstallDirectory {
                 if (!anchor.IsInvalid) {
                     var buffer = new StringBuilder(32768);
                     var length = GetFinalPathNameByHandle(anchor, buffer, (uint)buffer.Capacity, 0);
-                    if (length == 0 || length >= (ulong)buffer.Capacity) throw new Win32Exception(Marshal.GetLastWin32Error());
+                    if (length == 0 || length >= buffer.Capacity) throw new Win32Exception(Marshal.GetLastWin32Error());
                     var resolved = buffer.ToString();
                     if (resolved.StartsWith("\\\\?\\UNC\\", StringComparison.OrdinalIgnoreCase)) resolved = "\\\\" + resolved.Substring(8);
                     else if (resolved.StartsWith("\\\\?\\", StringComparison.Ordinal)) resolved = resolved.Substring(4);
