@@ -82,7 +82,7 @@ public static class InstallDirectory {
             do {
                 if (data.Name == "." || data.Name == "..") continue;
                 var child = directory + "\\" + data.Name;
-                if ((data.Attributes & 1040) == 16) foreach (var path in ProgramLeaves(child)) yield return path;
+                if ((data.Attributes & 0x410) == 0x10) foreach (var path in ProgramLeaves(child)) yield return path;
                 else yield return child;
             } while (FindNextFile(search, out data));
             var last = Marshal.GetLastWin32Error();
